@@ -128,7 +128,7 @@ internal static class Program
         return w;
     }
 
-    private static int SilentInstall(SetupContext ctx)
+    internal static int SilentInstall(SetupContext ctx)
     {
         var log = ctx.Log;
         var years = new List<int>();
@@ -161,7 +161,7 @@ internal static class Program
         return 0;
     }
 
-    private static int SilentUninstall(SetupContext ctx)
+    internal static int SilentUninstall(SetupContext ctx)
     {
         if (ctx.RevitIsRunning())
         {
