@@ -60,6 +60,9 @@ static class PageRenderer {
 
   static void Save(SetupContext ctx, FrameworkElement el, Action setState, string dir, string name) {
     setState();
+    // The new state only marks the parts inside the view as changed, so the layout is brought up
+    // to date first; otherwise the measure below keeps the height of the page before.
+    el.UpdateLayout();
     // Width is fixed at 560 in the views; a height left as Auto is measured against unlimited
     // space so the full page fits.
     el.Measure(new Size(el.Width, double.IsNaN(el.Height) ? double.PositiveInfinity : el.Height));
