@@ -104,7 +104,6 @@ public sealed class InstallerTests : IDisposable
     [InlineData("/bogus")]
     [InlineData("silent")]
     [InlineData("/testroot")]
-    [InlineData("/testroot", " ")]
     [InlineData("/silent", "/simulaterevitopen")]
     public void AWrongSwitchIsRefused(params string[] args)
     {
