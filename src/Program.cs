@@ -26,7 +26,7 @@ internal static class Program
         {
             // The options could not be read, so the log goes to the temp folder; "silent" is
             // looked for by hand to decide console and message box.
-            var earlyLog = new Log(Path.Combine(Path.GetTempPath(), "DORDENOR-Setup-log.txt"),
+            var earlyLog = new Log(Path.Combine(Path.GetTempPath(), SetupPaths.LogName),
                 args.Any(a => a.TrimStart('/', '-').Equals("silent", StringComparison.OrdinalIgnoreCase)));
             earlyLog.Line("ERROR: " + ex.Message);
             if (!args.Any(a => a.TrimStart('/', '-').Equals("silent", StringComparison.OrdinalIgnoreCase)))

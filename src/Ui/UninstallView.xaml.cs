@@ -34,7 +34,7 @@ public partial class UninstallView : UserControl {
     // press Remove again once Revit is closed.
     if (ctx.RevitIsRunning()) {
       ctx.Log.Line("Remove refused: Revit is running.");
-      ShowError("Please close Revit first, then press Remove again.");
+      ShowError(Program.CloseRevitRemove);
       return;
     }
 
@@ -92,7 +92,7 @@ public partial class UninstallView : UserControl {
   // Used by the headless harness to draw this page in each state.
   internal void ShowForRender(string state) {
     switch (state) {
-      case "revit-open":      ShowError("Please close Revit first, then press Remove again."); break;
+      case "revit-open":      ShowError(Program.CloseRevitRemove); break;
       case "error":           ShowError(@"Could not finish: Access to the path '%APPDATA%\Autodesk\Revit\Addins\2026\DordenorTab\DordenorTab.dll' is denied. Press Remove to try again."); break;
       case "removed":         ShowRemoved(); break;
     }

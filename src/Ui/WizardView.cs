@@ -160,7 +160,7 @@ namespace Dordenor.Setup.Ui {
             // can be pressed again.
             if (ctx.RevitIsRunning()) {
                 ctx.Log.Line("Install refused: Revit is running.");
-                ShowError("Please close Revit first, then press Install again.");
+                ShowError(Program.CloseRevitInstall);
                 return;
             }
             // The years are read once here. The same list is used for the whole run and its
@@ -230,7 +230,7 @@ namespace Dordenor.Setup.Ui {
                     break;
                 case "install-revit-open":
                     ShowPage(Page.Install);
-                    ShowError("Please close Revit first, then press Install again.");
+                    ShowError(Program.CloseRevitInstall);
                     break;
                 // Builds the done list an install would write: two lines per selected year, then
                 // two final lines.
@@ -242,8 +242,8 @@ namespace Dordenor.Setup.Ui {
                         doneLines.Add(Tick + Installer.Msg.Copied(y, Payload.For(y).Count));
                         doneLines.Add(Tick + Installer.Msg.AddinWritten(y));
                     }
-                    doneLines.Add(Tick + "Saved a copy of this setup, used to remove the tab later");
-                    doneLines.Add(Tick + "Added \"DORDENOR\" to Windows Settings > Apps");
+                    doneLines.Add(Tick + Installer.Msg.ExeSaved);
+                    doneLines.Add(Tick + Installer.Msg.EntryAdded);
                     Progress.Value = 1;
                     Progress.Visibility = Visibility.Visible;
                     DoneBox.Visibility = Visibility.Visible;
