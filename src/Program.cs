@@ -46,7 +46,7 @@ internal static class Program
         try
         {
             if (options.RenderPagesDir != null)
-                exitCode = Dordenor.Setup.Ui.PageRenderer.Run(ctx, options.RenderPagesDir);
+                exitCode = PageRenderer.Run(ctx, options.RenderPagesDir);
             else if (options.Silent)
                 exitCode = options.Uninstall ? SilentUninstall(ctx) : SilentInstall(ctx);
             else

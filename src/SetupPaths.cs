@@ -112,7 +112,7 @@ sealed class SetupPaths {
 
   IUninstallEntry EntryFor(string keyName) =>
     TestRoot == null
-      ? (IUninstallEntry)new RegistryUninstallEntry(keyName)
+      ? new RegistryUninstallEntry(keyName)
       : new FileUninstallEntry(Path.Combine(TestRoot, "registry", keyName + ".txt"), keyName);
 
   /// <summary>
@@ -122,7 +122,7 @@ sealed class SetupPaths {
   static string ReadVersion() {
     // Set from the assembly's informational version; the fallback only matters if that is missing.
     var info = typeof(SetupPaths).Assembly
-      .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+      .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
     if (string.IsNullOrEmpty(info)) return "0.3.0";
     int plus = info.IndexOf('+');
     return plus > 0 ? info.Substring(0, plus) : info;

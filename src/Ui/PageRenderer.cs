@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Dordenor.Setup.Ui;
 
 namespace Dordenor.Setup.Ui;
 
