@@ -33,18 +33,18 @@ namespace Dordenor.Setup.Ui {
                 int year = SetupPaths.Years[i];
                 // When given, foundOverride replaces the PC check and is read by the same index,
                 // so it needs at least one entry per year.
-                bool f = foundOverride != null ? foundOverride[i] : ctx.RevitFound(year);
+                bool revitFound = foundOverride != null ? foundOverride[i] : ctx.RevitFound(year);
                 // A version can be picked only if it is on this PC and this setup carries files
                 // for it. Such versions start ticked.
-                bool a = Payload.Has(year), ok = f && a;
-                if (f) { found++; }
+                bool contains = Payload.Has(year), ok = revitFound && contains;
+                if (revitFound) { found++; }
                 if (ok) { ready++; }
                 checks[i].IsEnabled = ok;
                 checks[i].IsChecked = ok;
                 labels[i].Foreground = ok ? (Brush)FindResource("InkBrush") : (Brush)FindResource("FaintBrush");
                 // "Not found" wins over "not in this setup file" when both apply. A usable version
                 // gets no note.
-                notes[i].Text = !f ? "  -  not found on this PC" : !a ? "  -  not in this setup file" : "";
+                notes[i].Text = !revitFound ? "  -  not found on this PC" : !contains ? "  -  not in this setup file" : "";
             }
             // With nothing usable, the box tells "no Revit at all" apart from "Revit present but
             // not carried by this setup".
